@@ -1,0 +1,90 @@
+using System.Data;
+using Microsoft.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
+
+namespace MIROVIA.SQL;
+
+/// <summary>
+/// Convenience form that fixes the options type to plain DbContextOptions so derived contexts only
+/// name themselves.
+/// </summary>
+public abstract class NDbContext<TContext> : NDbContext<TContext, DbContextOptions>, INDbContext where TContext : DbContext
+{
+    public NDbContext(DbContextOptions options, ConfigurationBase configuration) : base(options, configuration) { }
+    protected NDbContext(ConfigurationBase configuration) : base(configuration) { }
+}
+
+public abstract class NDbContext<TContext, TContextOptionsBuilder> : DbContext where TContext : DbContext where TContextOptionsBuilder : DbContextOptions
+{
+    protected readonly string ConnectionString;
+    protected readonly ConfigurationBase Configuration;
+
+    public NDbContext(TContextOptionsBuilder options, ConfigurationBase configuration) : base(options)
+    {
+        Configuration = configuration;
+        ConnectionString = configuration.ConnectionString;
+    }
+
+    /// <summary>
+    /// Builds the connection string from configuration alone; configuration.ConnectionString is
+    /// used as the prefix and configuration.Password as the fallback.
+    /// </summary>
+    protected NDbContext(ConfigurationBase configuration) : this(configuration, configuration.ConnectionString, configuration.Password) { }
+
+    public NDbContext(ConfigurationBase configuration, string? connection, string? password) : base()
+    {
+        Configuration = configuration;
+        // The database name is appended directly after the prefix, so the prefix must end where a
+        // database name can follow. The password is wrapped in braces, and a literal "<password>"
+        // is used when neither source supplies one.
+        ConnectionString = $"{connection}{Configuration.DBName}; Password={{{Configuration.KeyAddInConnectionString(configuration.Password ?? password ?? "<password>")}}}";
+    }
+
+    public async Task<SqlDataReader> ExecuteDataReader(string query, CancellationToken token = default)
+    {
+        // The connection is not disposed here. CommandBehavior.CloseConnection closes it when the
+        // caller disposes the returned reader, so the caller must dispose the reader.
+        var connection = new SqlConnection(ConnectionString);
+        using var command = new SqlCommand(query, connection);
+        await connection.OpenAsync(token);
+        return await command.ExecuteReaderAsync(CommandBehavior.CloseConnection, token);
+    }
+
+    public async Task<DataSet> ExecuteDataSet(string query, string[]? rShips = null, CancellationToken token = default) => await ExecuteDataSet(query, null, rShips, token);
+
+    public async Task<DataSet> ExecuteDataSet(string query, string? paging, string[]? rShips = null, CancellationToken token = default)
+    {
+        using var connection = new SqlConnection(ConnectionString);
+        using var command = new SqlCommand(query, connection);
+        using var adapter = new SqlDataAdapter(command);
+
+        var dataset = new DataSet();
+        rShips ??= Array.Empty<string>();
+
+        await connection.OpenAsync(token);
+        adapter.Fill(dataset);
+        await connection.CloseAsync();
+
+        // Relationship queries run only when the first fill returned exactly one table. Each pass
+        // replaces the dataset rather than adding to it, so only the last rShip's result survives.
+        if (dataset.Tables.Count == 1)
+            foreach (var rShip in rShips) 
+                dataset = await ExecuteDataSet(query.InsertInto(rShip), token: token);
+
+        if (!string.IsNullOrWhiteSpace(paging))
+            dataset.Tables.Add(await ExecuteDataTable($"SELECT * FROM ({paging}) AS a", token));
+
+        return dataset;
+    }
+
+    public async Task<DataTable> ExecuteDataTable(string query, CancellationToken token = default)
+    {
+        using var connection = new SqlConnection(ConnectionString);
+        using var command = new SqlCommand(query, connection);
+        using var dataAdapter = new SqlDataAdapter(command);
+        var dataset = new DataTable();
+        await connection.OpenAsync(token);
+        dataAdapter.Fill(dataset);
+        return dataset;
+    }
+}
