@@ -15,10 +15,10 @@ public abstract class Localization<TSource, TValidate, TContext, TKey> : Reposit
             context.Set<TSource>().Add(model);
             // Activity records are queued for each model before the single SaveChangesAsync below,
             // so a failed save still leaves those queued entries.
-            InsertActivesSaveThread(model, true);
+            InsertActivesSaveThread(model, 2);
         }
         return context.SaveChangesAsync(token).GetResponse();
     }
 }
 
-public abstract class Localization<TSource, TValidate, TContext> : Localization<TSource, TValidate, TContext, long>, ILocalization<TSource> where TSource : class, ISerialize where TValidate : class where TContext : DbContext, INDbContext { public Localization(TContext context) : base(context) { } }
+public abstract class Localization<TSource, TValidate, TContext> : Localization<TSource, TValidate, TContext, long>, ILocalization<TSource> where TSource : class, ISerialize, ISubSystemKey<long> where TValidate : class where TContext : DbContext, INDbContext { public Localization(TContext context) : base(context) { } }

@@ -40,6 +40,37 @@ public abstract class NDbContext<TContext, TContextOptionsBuilder> : DbContext w
         ConnectionString = $"{connection}{Configuration.DBName}; Password={{{Configuration.KeyAddInConnectionString(configuration.Password ?? password ?? "<password>")}}}";
     }
 
+    public DbSet<CM_Active> CM_Actives { get; set; }
+
+    public DbSet<CM_Url> CM_Urls { get; set; }
+
+    /// <summary>
+    /// Each added or modified entry goes through TrackingEntity (ids, dates, users, status, time
+    /// counts, locale group) before it is saved.
+    /// </summary>
+    public override int SaveChanges(bool acceptAllChangesOnSuccess)
+    {
+        TrackingEntities();
+        return base.SaveChanges(acceptAllChangesOnSuccess);
+    }
+
+    public override Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, CancellationToken token = default)
+    {
+        TrackingEntities();
+        return base.SaveChangesAsync(acceptAllChangesOnSuccess, token);
+    }
+
+    /// <summary>
+    /// Saves without the TrackingEntity pass.
+    /// </summary>
+    public Task<int> SaveChangesNoTrackingAsync(CancellationToken token = default) => base.SaveChangesAsync(true, token);
+
+    void TrackingEntities()
+    {
+        foreach (var item in ChangeTracker.Entries().Where(d => d.State is EntityState.Added or EntityState.Modified).ToList())
+            this.TrackingEntity(item);
+    }
+
     public async Task<SqlDataReader> ExecuteDataReader(string query, CancellationToken token = default)
     {
         // The connection is not disposed here. CommandBehavior.CloseConnection closes it when the

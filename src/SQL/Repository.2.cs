@@ -177,13 +177,13 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
     public Task<TSource> GetById(TKey id, CancellationToken token) => GetById(id, false, token);
 
     public Task<TSource?> GetById(TKey id, bool isTracking = false, CancellationToken token = default)
-        => id.Equals(default(TKey)) ? null!
+        => id.Equals(default(TKey)) ? Task.FromResult<TSource?>(null)
                                     : !isTracking ? context.Set<TSource>().AsNoTracking()
                                                                           .FirstOrDefaultAsync(d => d.Id.Equals(id), token)
                                                   : context.Set<TSource>().FirstOrDefaultAsync(d => d.Id.Equals(id), token);
 
     public Task<TResult?> GetById<TResult>(TKey id, CancellationToken token = default)
-        => id.Equals(default(TKey)) ? null!
+        => id.Equals(default(TKey)) ? Task.FromResult<TResult?>(default)
                                     : context.Set<TSource>().AsNoTracking()
                                                              .Where(d => d.Id.Equals(id))
                                                              .Select<TSource, TResult>()

@@ -97,7 +97,7 @@ namespace MIROVIA.SQL
             model.SetTenantId(user, active == 2);
             // A tenant-owned model must belong to the user's tenant unless the user has the "full"
             // role.
-            if (model is ITenant model1 && model1.TenantId != user.GetTenantId() && !user.IsInRole("full")) return Task.FromResult(new Response("Bạn không có quyền này"));
+            if (model is ITenant model1 && model1.TenantId != user.GetTenantId() && user?.IsInRole("full") != true) return Task.FromResult(new Response("Bạn không có quyền này"));
             // Edit and remove rights are checked before the model's own Validate. The first
             // failure is returned.
             if (model is IEditRemove t)
@@ -106,6 +106,16 @@ namespace MIROVIA.SQL
                 if (active == (int)Active_Enum.Remove && !t.IsRemove) return Task.FromResult(new Response("Bạn không có quyền này"));
             }
             return Task.FromResult(model.Validate());
+        }
+        /// <summary>
+        /// Checks a request's tenant as ValidateModel checks a model's: TenantId 0 takes the
+        /// user's tenant, another tenant is refused unless the user has the "full" role.
+        /// </summary>
+        protected virtual Task<Response> CheckRequest<TRequest>(TRequest request, ClaimsPrincipal user = null, CancellationToken token = default)
+        {
+            request.SetTenantId(user, true);
+            if (request is ITenant tenant && tenant.TenantId != user.GetTenantId() && user?.IsInRole("full") != true) return Task.FromResult(new Response("Bạn không có quyền này"));
+            return Task.FromResult(new Response());
         }
     }
 }

@@ -1,5 +1,4 @@
 using MIROVIA.Core;
-using MIROVIA.Encrypt;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Generic;
 using System.Linq;
@@ -100,7 +99,7 @@ public abstract class RepositoryPaging<TSource, TRequest, TValidate, TContext, T
         if (!response.IsSucceeded) return new PageList<TResult>();
         // Projection to TResult happens before paging, so the page is built from the projected
         // shape.
-        return await Query(request).Select<TResult>().ToListAsync(request, token);
+        return await Query(request).Select<TSource, TResult>().ToListAsync(request, token);
     }
 
     public virtual Task<List<TResult>> GetLists<TResult>(TRequest request, CancellationToken token = default)
@@ -111,7 +110,7 @@ public abstract class RepositoryPaging<TSource, TRequest, TValidate, TContext, T
     {
         var response = await CheckRequest(request, user, token);
         if (!response.IsSucceeded) return new List<TResult>();
-        return await Query(request).Select<TResult>().ToListAsync(token);
+        return await Query(request).Select<TSource, TResult>().ToListAsync(token);
     }
 
     public virtual Task<TResult> Gets<TResult>(TRequest request, CancellationToken token = default)
@@ -122,7 +121,7 @@ public abstract class RepositoryPaging<TSource, TRequest, TValidate, TContext, T
     {
         var response = await CheckRequest(request, user, token);
         if (!response.IsSucceeded) return default;
-        return await Query(request).Select<TResult>().FirstOrDefaultAsync(token);
+        return await Query(request).Select<TSource, TResult>().FirstOrDefaultAsync(token);
     }
 
     public virtual Task<List<SelectOptionViewModel<RKey>>> GetSelects<RKey>(TRequest request, CancellationToken token = default)
@@ -170,7 +169,7 @@ public abstract class RepositoryPaging<TSource, TRequest, TValidate, TContext, T
     {
         var response = await CheckRequest(request, user, token);
         if (!response.IsSucceeded) return new SelectOptionViewModel<TKey>();
-        return await Query(request).ToSelectOption(token);
+        return await Query(request).ToSelectOption<TSource, TKey>(token);
     }
 
     public Task<SelectOptionViewModel<RKey>> GetSelectById<RKey>(TKey id, CancellationToken token = default)
@@ -200,6 +199,6 @@ public abstract class RepositoryPaging<TSource, TRequest, TValidate, TContext, T
     {
         if (id.Equals(default(TKey))) return Task.FromResult<SelectOptionViewModel<TKey>>(null);
         return context.Set<TSource>().AsNoTracking().Where(d => d.Id.Equals(id))
-            .ToSelectOption(token);
+            .ToSelectOption<TSource, TKey>(token);
     }
 }

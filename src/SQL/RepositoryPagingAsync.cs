@@ -1,5 +1,4 @@
 using MIROVIA.Core;
-using MIROVIA.Encrypt;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Generic;
 using System.Linq;
@@ -101,7 +100,7 @@ public abstract class RepositoryPagingAsync<TSource, TRequest, TValidate, TConte
         if (!response.IsSucceeded) return new PageList<TResult>();
         var query = await Query(request, user, token);
         // Projection is applied before paging, so paging runs on TResult.
-        return await query.Select<TResult>().ToListAsync(request, token);
+        return await query.Select<TSource, TResult>().ToListAsync(request, token);
     }
 
     public virtual Task<List<TResult>> GetLists<TResult>(TRequest request, CancellationToken token = default)
@@ -113,7 +112,7 @@ public abstract class RepositoryPagingAsync<TSource, TRequest, TValidate, TConte
         var response = await CheckRequest(request, user, token);
         if (!response.IsSucceeded) return new List<TResult>();
         var query = await Query(request, user, token);
-        return await query.Select<TResult>().ToListAsync(token);
+        return await query.Select<TSource, TResult>().ToListAsync(token);
     }
 
     public virtual Task<TResult> Gets<TResult>(TRequest request, CancellationToken token = default)
@@ -125,7 +124,7 @@ public abstract class RepositoryPagingAsync<TSource, TRequest, TValidate, TConte
         var response = await CheckRequest(request, user, token);
         if (!response.IsSucceeded) return default;
         var query = await Query(request, user, token);
-        return await query.Select<TResult>().FirstOrDefaultAsync(token);
+        return await query.Select<TSource, TResult>().FirstOrDefaultAsync(token);
     }
 
     public virtual Task<List<SelectOptionViewModel<RKey>>> GetSelects<RKey>(TRequest request, CancellationToken token = default)
@@ -176,7 +175,7 @@ public abstract class RepositoryPagingAsync<TSource, TRequest, TValidate, TConte
         var response = await CheckRequest(request, user, token);
         if (!response.IsSucceeded) return new SelectOptionViewModel<TKey>();
         var query = await Query(request, user, token);
-        return await query.ToSelectOption(token);
+        return await query.ToSelectOption<TSource, TKey>(token);
     }
 
     public Task<SelectOptionViewModel<RKey>> GetSelectById<RKey>(TKey id, CancellationToken token = default)
@@ -205,7 +204,7 @@ public abstract class RepositoryPagingAsync<TSource, TRequest, TValidate, TConte
     {
         if (id.Equals(default(TKey))) return Task.FromResult<SelectOptionViewModel<TKey>>(null);
         return context.Set<TSource>().AsNoTracking().Where(d => d.Id.Equals(id))
-            .ToSelectOption(token);
+            .ToSelectOption<TSource, TKey>(token);
     }
 }
 

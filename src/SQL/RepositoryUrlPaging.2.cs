@@ -13,25 +13,6 @@ namespace MIROVIA.SQL;
 /// Như <see cref="RepositoryUrl{T}"/>. Nhưng có thêm phân trang <see cref="IRepositoryPaging{TSource, TRequest}"/>
 /// </summary>
 /// <typeparam name="TSource"></typeparam>
-public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext> : RepositoryUrlPaging<TSource, TRequest, TValidate, TContext, long>, IRepositoryUrlPaging<TSource, TRequest>
-    where TSource : class, IUrl, ITracking<long>
-    where TRequest : IRequestBase<long>
-    where TValidate : class
-    where TContext : DbContext, INDbContext
-{
-    /// <summary>
-    /// Như <see cref="RepositoryUrl{T}"/>. Nhưng có thêm phân trang <see cref="IRepositoryPaging{TSource, TRequest}"/>
-    /// </summary>
-    /// <param name="context"></param>
-    public RepositoryUrlPaging(TContext context) : base(context)
-    {
-    }
-}
-
-/// <summary>
-/// Như <see cref="RepositoryUrl{T}"/>. Nhưng có thêm phân trang <see cref="IRepositoryPaging{TSource, TRequest}"/>
-/// </summary>
-/// <typeparam name="TSource"></typeparam>
 public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext, TKey> : RepositoryUrl<TSource, TValidate, TContext, TKey>, IRepositoryUrlPaging<TSource, TRequest, TKey>
     where TSource : class, IUrl, ITracking<TKey>
     where TRequest : IRequestBase<TKey>
@@ -220,7 +201,7 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
         // Select with TResult projects after Where and AsStatus, so filtering runs against TSource
         // columns and only the projection shape is materialised.
         var result = await Query(request)
-            .Select<TResult>()
+            .Select<TSource, TResult>()
             .ToListAsync(request, token);
         return result;
     }
@@ -255,7 +236,7 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
         // As in the entity list, no paging is applied here. The request only shapes the filter
         // through Query.
         var result = await Query(request)
-            .Select<TResult>()
+            .Select<TSource, TResult>()
             .ToListAsync(token);
         return result;
     }
@@ -290,7 +271,7 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
         // The projection happens before taking the first row, so only the projected columns are
         // read.
         var result = await Query(request)
-            .Select<TResult>()
+            .Select<TSource, TResult>()
             .FirstOrDefaultAsync(token);
         return result;
     }

@@ -216,7 +216,7 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
         // Query is awaited first, then projected with Select and paged by the request. Filtering
         // still runs on TSource before the projection.
         var result = await (await Query(request, user, token))
-            .Select<TResult>()
+            .Select<TSource, TResult>()
             .ToListAsync(request, token);
         return result;
     }
@@ -251,7 +251,7 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
         // The projection is applied to the awaited query. No paging is applied, only Query's
         // filters.
         var result = await (await Query(request, user, token))
-            .Select<TResult>()
+            .Select<TSource, TResult>()
             .ToListAsync(token);
         return result;
     }
@@ -285,7 +285,7 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
         if (!response.IsSucceeded) return default;
         // Projects before taking the first row, so only the projected columns are read.
         var result = await (await Query(request, user, token))
-            .Select<TResult>()
+            .Select<TSource, TResult>()
             .FirstOrDefaultAsync(token);
         return result;
     }

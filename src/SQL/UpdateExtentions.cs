@@ -59,7 +59,7 @@ namespace MIROVIA.SQL
                 // -2, not removed.
                 if (modelsChange.Any(x => x.Id.Equals(item.Id)))
                     //注入新数据
-                    modelsChange.FirstOrDefault(x => x.Id.Equals(item.Id)).CopyTo(item);
+                    modelsChange.FirstOrDefault(x => x.Id.Equals(item.Id)).CloneModel(item);
                 else
                     item.Status = -2;   //不存在，则删除 
             }

@@ -1,0 +1,18 @@
+namespace MIROVIA.Core
+{
+    /// <summary>
+    /// An image value, stored as JSON (see HasConversions).
+    /// </summary>
+    public class NImage
+    {
+        public string Url { set; get; }
+    }
+
+    public static class NImageExtensions
+    {
+        /// <summary>
+        /// The address the view shows; null for no image.
+        /// </summary>
+        public static string Get(this NImage image) => image?.Url;
+    }
+}
