@@ -60,21 +60,13 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
         var source = model.CloneModel<TResult, TSource>();
         context.Set<TSource>().Attach(source);
 
-        if (source is ITrackingBase ttSource)
-        {
-            ttSource.UserUpdated = user.GetUserId();
-            // UserUpdated is flagged explicitly because it belongs to the source entity, not
-            // necessarily to TResult's properties.
-            context.Entry(source).Property("UserUpdated").IsModified = true;
-        }
-
         bool isUrl = model is IUrl;
         var properties2 = TypeDescriptor.GetProperties(typeof(TResult));
         foreach (PropertyDescriptor property in properties2)
         {
-            // A null incoming value is compared as an empty string, so a null against a stored
-            // empty string counts as unchanged.
-            if ((property.GetValue(model) ?? string.Empty).Equals(property.GetValue(model2))) continue;
+            // A null value on either side is compared as an empty string, so null against null or
+            // against a stored empty string counts as unchanged.
+            if ((property.GetValue(model) ?? string.Empty).Equals(property.GetValue(model2) ?? string.Empty)) continue;
             if (isUrl && property.Name == nameof(IUrl.Url) && source is IUrl urlSource)
             {
                 var old = property.GetValue(model2)?.ToString();
@@ -97,6 +89,13 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
         // writes nothing and logs nothing.
         if (context.Entry(source).State == EntityState.Modified)
         {
+            if (source is ITrackingBase ttSource)
+            {
+                ttSource.UserUpdated = user.GetUserId();
+                // UserUpdated is flagged explicitly because it belongs to the source entity, not
+                // necessarily to TResult's properties.
+                context.Entry(source).Property("UserUpdated").IsModified = true;
+            }
             await context.SaveChangesAsync(token);
             InsertActivesSaveThread(model2, model, user: user, token: token);
             // A smaller new position makes isDown true, e.g. moving from 5 to 2 shifts the others
@@ -161,7 +160,7 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
 
     protected void ProcessPositionSaveThread(TKey id, bool isDown = true, CancellationToken token = default)
     {
-        var thread = new Thread(async () =>
+        StartThread(async () =>
         {
             // The background thread clears the shared context's tracker first, so entities left
             // from the calling request are not saved with the reorder.
@@ -169,7 +168,6 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
             await ProcessPosition(id, isDown, token);
             await SaveChangesAsync(false, token);
         });
-        thread.Start();
     }
 
     protected virtual Task ProcessPosition(TKey id, bool isDown = true, CancellationToken token = default) => Task.CompletedTask;
@@ -193,7 +191,7 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
     {
         try
         {
-            var thread = new Thread(async () =>
+            StartThread(async () =>
             {
                 PropertyDescriptorCollection properties = TypeDescriptor.GetProperties(typeof(TSource));
                 foreach (PropertyDescriptor property in properties)
@@ -209,9 +207,8 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
                 }
                 await UpdateRangeSave(models, 0);
             });
-            thread.Start();
-            // The response is returned as soon as the thread starts. Exceptions inside the thread
-            // are not caught here.
+            // The response is returned as soon as the thread starts. A failure inside the thread
+            // ends only that thread and never reaches this response.
             return new();
         }
         catch { return new("Error UpdatesLocalization"); }

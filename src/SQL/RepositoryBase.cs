@@ -61,12 +61,11 @@ namespace MIROVIA.SQL
         {
             // Runs on a separate thread and nothing waits for it. The caller returns before the
             // log is saved, and errors on that thread never reach the caller.
-            Thread thread = new Thread(async () =>
+            StartThread(async () =>
             {
                 await InsertActives(getModel, cloneModel, user, token);
                 await SaveChangesAsync(token);
             });
-            thread.Start();
         }
         public Task InsertActives<TResult>(TResult model, int active, string content = null, ClaimsPrincipal user = null, CancellationToken token = default) where TResult : IId<TKey>
         {
@@ -77,12 +76,11 @@ namespace MIROVIA.SQL
         {
             // Runs on its own thread like the overload above, using the same context as the
             // caller.
-            Thread thread = new Thread(async () =>
+            StartThread(async () =>
             {
                 await InsertActives(model, active, content, user, token);
                 await SaveChangesAsync(token);
             });
-            thread.Start();
         }
 
         protected virtual Task<Response> FillModel(TSource model, int active, ClaimsPrincipal user = null, CancellationToken token = default)

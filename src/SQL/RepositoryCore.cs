@@ -146,6 +146,12 @@ namespace MIROVIA.SQL
         }
 
         /// <summary>
+        /// Runs work on a thread of its own, after the caller returns. Work over one context runs one
+        /// at a time, and a failure there ends that work, not the process.
+        /// </summary>
+        protected void StartThread(Func<Task> work) => new Thread(() => { lock (context) try { work().GetAwaiter().GetResult(); } catch { } }).Start();
+
+        /// <summary>
         /// A save that only takes a token always goes through the tracking SaveChangesAsync.
         /// </summary>
         public Task SaveChangesAsync(CancellationToken token) => SaveChangesAsync(true, token);

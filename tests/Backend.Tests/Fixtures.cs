@@ -25,7 +25,7 @@ public class Product : ITracking<long>, IUrl, ITenant, IType, IEditRemove
     public long SourceId { get; set; }
 }
 
-public class ProductView
+public class ProductView : IId
 {
     public long Id { get; set; }
     public string Name { get; set; }
