@@ -73,12 +73,13 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
                 var url = property.GetValue(model)?.ToString();
                 if (old != url)
                 {
-                    // A changed URL is passed through ChangeUrl. The old URL is recorded only if
-                    // the final URL still differs from the stored one.
+                    // A changed URL is passed through ChangeUrl, and the URL it gives is the one
+                    // stored. The old URL is recorded only if the final URL still differs from the
+                    // stored one.
                     url = await ChangeUrl(url, model.Id);
+                    urlSource.Url = url;
                     if (old != url)
                     {
-                        urlSource.Url = url;
                         await InsertUrl(old, model.Id);
                     }
                 }
