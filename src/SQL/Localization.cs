@@ -4,20 +4,21 @@ public abstract class Localization<TSource, TValidate, TContext, TKey> : Reposit
 {
     public Localization(TContext context) : base(context) { }
 
-    public virtual Task<Response> InsertsAsync(List<TSource>? models, CancellationToken token = default)
+    public virtual async Task<Response> InsertsAsync(List<TSource>? models, CancellationToken token = default)
     {
         // A null list and an empty list both return the same "Data is empty" response without
         // touching the context.
-        if ((models?.Count ?? 0) <= 0) return Task.FromResult(new Response($"Data is empty"));
+        if ((models?.Count ?? 0) <= 0) return new Response($"Data is empty");
         foreach (var model in models ?? new())
         {
             if ((model as TSource) == null) continue;
             context.Set<TSource>().Add(model);
-            // Activity records are queued for each model before the single SaveChangesAsync below,
-            // so a failed save still leaves those queued entries.
-            InsertActivesSaveThread(model, 2);
         }
-        return context.SaveChangesAsync(token).GetResponse();
+        var response = await context.SaveChangesAsync(token).GetResponse();
+        // Activity records are saved on threads once the single save above is done, so they never
+        // run beside it and each carries its model's saved Id.
+        foreach (var model in models!.Where(d => d != null)) InsertActivesSaveThread(model, 2);
+        return response;
     }
 }
 
