@@ -4,7 +4,7 @@ namespace Backend.Tests;
 
 // A caller's side of the library: entities, a request, a context on a SQLite file, repositories.
 
-public class Product : ITracking<long>, IUrl, ITenant, IType, IEditRemove
+public class Product : ITracking<long>, IUrl, ITenant, IType, IEditRemove, ICode, IIP
 {
     public long Id { get; set; }
     [Required] public string Name { get; set; }
@@ -17,6 +17,7 @@ public class Product : ITracking<long>, IUrl, ITenant, IType, IEditRemove
     public int Type { get; set; }
     public bool IsEdit { get; set; } = true;
     public bool IsRemove { get; set; } = true;
+    public string BrowserId { get; set; }
     public int Status { get; set; }
     public long UserCreated { get; set; }
     public long UserUpdated { get; set; }
@@ -57,6 +58,7 @@ public class Article : ISerialize, ISubSystemKey<long>, ILocalization, ITracking
     public string Title { get; set; }
     [Localization] public int Price { get; set; }
     public long LocaleGroupId { get; set; }
+    public List<Visit> Visits { get; set; }
     public int Status { get; set; }
     public long UserCreated { get; set; }
     public long UserUpdated { get; set; }
@@ -67,6 +69,7 @@ public class Article : ISerialize, ISubSystemKey<long>, ILocalization, ITracking
 public class Visit : IId, IMinuteCount, IDateRangeCount
 {
     public long Id { get; set; }
+    public long? ArticleId { get; set; }
     public DateTime DateTime { get; set; }
     public int MinuteCount { get; set; }
     public int HourCount { get; set; }
