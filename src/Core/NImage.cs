@@ -1,9 +1,10 @@
 namespace MIROVIA.Core
 {
     /// <summary>
-    /// An image value, stored as JSON (see HasConversions).
+    /// An image value, stored as JSON (see HasConversions); two images with the same address are
+    /// equal, so an unchanged image counts as unchanged.
     /// </summary>
-    public class NImage
+    public record NImage
     {
         public string Url { set; get; }
     }

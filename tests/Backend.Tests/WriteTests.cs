@@ -112,7 +112,7 @@ public class WriteTests
     public async Task Updates_without_a_change_writes_and_logs_nothing()
     {
         using var db = new Db();
-        db.Seed(new Product { Name = "a", TenantId = 1 }, new Tag { Name = "t" });
+        db.Seed(new Product { Name = "a", TenantId = 1, Image = new NImage { Url = "i.png" } }, new Tag { Name = "t" });
         using var context = db.Open();
         var repository = new ProductRepository(context);
         var product = await repository.GetById(context.Products.AsNoTracking().Single().Id);
