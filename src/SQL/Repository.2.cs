@@ -74,10 +74,10 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
                 if (old != url)
                 {
                     // A changed URL is passed through ChangeUrl, and the URL it gives is the one
-                    // stored. The old URL is recorded only if the final URL still differs from the
-                    // stored one.
+                    // stored and the one the activity log shows. The old URL is recorded only if
+                    // the final URL still differs from the stored one.
                     url = await ChangeUrl(url, model.Id);
-                    urlSource.Url = url;
+                    urlSource.Url = ((IUrl)model).Url = url;
                     if (old != url)
                     {
                         await InsertUrl(old, model.Id);

@@ -52,7 +52,7 @@ public class UrlTests
         var url = Stored(db, a).Url;
         Assert.StartsWith("ao-thun-nam-", url);
         Assert.Equal(new[] { ("ao-thun", a.ToString()) }, FormerUrls(db));
-        db.Eventually(c => c.CM_Actives.Count(), n => n == 1);
+        Assert.Contains($"Url: ao-thun => {url}", db.Eventually(c => c.CM_Actives.SingleOrDefault(), d => d != null).Details);
 
         using var context2 = db.Open();
         product = Stored(db, a);
