@@ -95,7 +95,7 @@ namespace MIROVIA.SQL
             model.SetTenantId(user, active == 2);
             // A tenant-owned model must belong to the user's tenant unless the user has the "full"
             // role.
-            if (model is ITenant model1 && model1.TenantId != user.GetTenantId() && user?.IsInRole("full") != true) return Task.FromResult(new Response("Bạn không có quyền này"));
+            if (IsOtherTenant(model, user)) return Task.FromResult(new Response("Bạn không có quyền này"));
             // Edit and remove rights are checked before the model's own Validate. The first
             // failure is returned.
             if (model is IEditRemove t)
@@ -112,8 +112,13 @@ namespace MIROVIA.SQL
         protected virtual Task<Response> CheckRequest<TRequest>(TRequest request, ClaimsPrincipal user = null, CancellationToken token = default)
         {
             request.SetTenantId(user, true);
-            if (request is ITenant tenant && tenant.TenantId != user.GetTenantId() && user?.IsInRole("full") != true) return Task.FromResult(new Response("Bạn không có quyền này"));
+            if (IsOtherTenant(request, user)) return Task.FromResult(new Response("Bạn không có quyền này"));
             return Task.FromResult(new Response());
         }
+        /// <summary>
+        /// A tenant-owned model or request of another tenant than the user's, and the user lacks
+        /// the "full" role.
+        /// </summary>
+        static bool IsOtherTenant(object model, ClaimsPrincipal user) => model is ITenant tenant && tenant.TenantId != user.GetTenantId() && user?.IsInRole("full") != true;
     }
 }
