@@ -107,8 +107,14 @@ namespace MIROVIA.SQL
         /// <param name="request"></param>
         /// <param name="user"></param>
         /// <returns></returns>
-        public virtual Task<TSource> Gets(TRequest request, ClaimsPrincipal user = null)
-            => Query(request).FirstOrDefaultAsync();
+        public virtual async Task<TSource> Gets(TRequest request, ClaimsPrincipal user = null)
+        {
+            // Kiểm tra request
+            Response response = await CheckRequest(request, user);
+            // A denied request gives null, the same as when no row matches.
+            if (!response.IsSucceeded) return null;
+            return await Query(request).FirstOrDefaultAsync();
+        }
 
         /// <summary>
         /// Dữ liệu phân trang
@@ -148,7 +154,13 @@ namespace MIROVIA.SQL
         /// <param name="request"></param>
         /// <param name="user"></param>
         /// <returns></returns>
-        public virtual Task<TResult> Gets<TResult>(TRequest request, ClaimsPrincipal user = null)
-            => Query(request).Select<TResult>().FirstOrDefaultAsync();
+        public virtual async Task<TResult> Gets<TResult>(TRequest request, ClaimsPrincipal user = null)
+        {
+            // Kiểm tra request
+            Response response = await CheckRequest(request, user);
+            // Same as Gets above: a denied request gives the default.
+            if (!response.IsSucceeded) return default;
+            return await Query(request).Select<TResult>().FirstOrDefaultAsync();
+        }
     }
 }

@@ -102,8 +102,10 @@ namespace MIROVIA.SQL
         /// <returns></returns>
         public virtual async Task<TSource> Gets(TRequest request, ClaimsPrincipal user = null)
         {
-            // This one-row lookup does not call CheckRequest, unlike the list methods, so the user
-            // argument is not used.
+            // Kiểm tra request
+            Response response = await CheckRequest(request, user);
+            // Like the list methods, a denied request gives nothing: here null.
+            if (!response.IsSucceeded) return null;
             return await (await Query(request)).FirstOrDefaultAsync();
         }
 
@@ -147,7 +149,10 @@ namespace MIROVIA.SQL
         /// <returns></returns>
         public virtual async Task<TResult> Gets<TResult>(TRequest request, ClaimsPrincipal user = null)
         {
-            // Like Gets above, this runs without CheckRequest.
+            // Kiểm tra request
+            Response response = await CheckRequest(request, user);
+            // Like Gets above, a denied request gives the default.
+            if (!response.IsSucceeded) return default;
             return await (await Query(request)).Select<TResult>().FirstOrDefaultAsync();
         }
     }

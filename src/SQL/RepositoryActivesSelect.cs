@@ -77,9 +77,9 @@ namespace MIROVIA.SQL
         {
             // Kiểm tra request
             Response response = await CheckRequest(request, user);
-            // A denied request gives an empty option rather than null; when no row matches, the
-            // result comes from cloning a null model.
-            if (!response.IsSucceeded) return new SelectOptionViewModel();
+            // A denied request gives null; when no row matches, the result comes from cloning a
+            // null model.
+            if (!response.IsSucceeded) return null;
             // Only the first row of the filtered query becomes the option.
             return await Query(request).ToSelectOption();
         }

@@ -79,8 +79,8 @@ namespace MIROVIA.SQL
         {
             // Kiểm tra request
             Response response = await CheckRequest(request, user);
-            // A denied request gives an empty option rather than null.
-            if (!response.IsSucceeded) return new SelectOptionViewModel();
+            // A denied request gives null.
+            if (!response.IsSucceeded) return null;
             // As in GetSelects, the query is awaited before it is used.
             IQueryable<TSource> query = await Query(request);
             // Only the first matching row becomes the option.

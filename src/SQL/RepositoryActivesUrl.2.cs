@@ -44,10 +44,16 @@ public abstract class RepositoryActivesUrl<TSource, TRequest, TValidate, TContex
     }
 
     /// <summary>
-    /// Returns the first match of Query, or null when nothing matches; without an ordering in
+    /// Returns the first match of Query, or null when nothing matches or the check fails; without an ordering in
     /// Query, which row comes first is up to the database.
     /// </summary>
-    public virtual Task<TSource?> Gets(TRequest request, ClaimsPrincipal? user = null) => this.Query(request).FirstOrDefaultAsync();
+    public virtual async Task<TSource?> Gets(TRequest request, ClaimsPrincipal? user = null)
+    {
+        var response = await CheckRequest(request, user);
+        if (!response.IsSucceeded) return null;
+
+        return await this.Query(request).FirstOrDefaultAsync();
+    }
 
     /// <summary>
     /// Projects to TResult before materialising, so only the mapped shape is read.
@@ -68,7 +74,13 @@ public abstract class RepositoryActivesUrl<TSource, TRequest, TValidate, TContex
         return await this.Query(request).Select<TResult>().ToListAsync();
     }
 
-    public virtual Task<TResult?> Gets<TResult>(TRequest request, ClaimsPrincipal? user = null) => this.Query(request).Select<TResult?>().FirstOrDefaultAsync();
+    public virtual async Task<TResult?> Gets<TResult>(TRequest request, ClaimsPrincipal? user = null)
+    {
+        var response = await CheckRequest(request, user);
+        if (!response.IsSucceeded) return default;
+
+        return await this.Query(request).Select<TResult?>().FirstOrDefaultAsync();
+    }
 }
 
 /// <summary>
@@ -100,7 +112,7 @@ public abstract class RepositoryActivesUrlSelect<TSource, TRequest, TValidate, T
     public virtual async Task<SelectOptionViewModel?> GetSelect(TRequest request, ClaimsPrincipal? user = null)
     {
         var response = await CheckRequest(request, user);
-        if (!response.IsSucceeded) return new();
+        if (!response.IsSucceeded) return null;
 
         return await this.Query(request).ToSelectOption();
     }
@@ -148,6 +160,9 @@ public abstract class RepositoryActivesUrlAsync<TSource, TRequest, TValidate, TC
 
     public virtual async Task<TSource?> Gets(TRequest request, ClaimsPrincipal? user = null)
     {
+        var response = await CheckRequest(request, user);
+        if (!response.IsSucceeded) return null;
+
         return await (await this.Query(request)).FirstOrDefaultAsync();
     }
 
@@ -169,6 +184,9 @@ public abstract class RepositoryActivesUrlAsync<TSource, TRequest, TValidate, TC
 
     public virtual async Task<TResult?> Gets<TResult>(TRequest request, ClaimsPrincipal? user = null)
     {
+        var response = await CheckRequest(request, user);
+        if (!response.IsSucceeded) return default;
+
         return await (await this.Query(request)).Select<TResult?>().FirstOrDefaultAsync();
     }
 }
@@ -196,7 +214,7 @@ public abstract class RepositoryActivesUrlSelectAsync<TSource, TRequest, TValida
     public virtual async Task<SelectOptionViewModel?> GetSelect(TRequest request, ClaimsPrincipal? user = null)
     {
         var response = await CheckRequest(request, user);
-        if (!response.IsSucceeded) return new();
+        if (!response.IsSucceeded) return null;
 
         return await (await this.Query(request)).ToSelectOption();
     }

@@ -155,9 +155,8 @@ public abstract class RepositoryPaging<TSource, TRequest, TValidate, TContext, T
         ClaimsPrincipal user, CancellationToken token = default)
     {
         var response = await CheckRequest(request, user, token);
-        // A refusal gives an empty option object rather than null, unlike GetSelectById, which
-        // returns null for a default id.
-        if (!response.IsSucceeded) return new SelectOptionViewModel<RKey>();
+        // A refusal gives null, like GetSelectById for a default id.
+        if (!response.IsSucceeded) return default;
         return await Query(request).ToSelectOption<TSource, TKey, RKey>(token);
     }
 
@@ -168,7 +167,7 @@ public abstract class RepositoryPaging<TSource, TRequest, TValidate, TContext, T
         ClaimsPrincipal user, CancellationToken token = default)
     {
         var response = await CheckRequest(request, user, token);
-        if (!response.IsSucceeded) return new SelectOptionViewModel<TKey>();
+        if (!response.IsSucceeded) return default;
         return await Query(request).ToSelectOption<TSource, TKey>(token);
     }
 

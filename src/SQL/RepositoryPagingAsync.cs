@@ -160,8 +160,8 @@ public abstract class RepositoryPagingAsync<TSource, TRequest, TValidate, TConte
         ClaimsPrincipal user, CancellationToken token = default)
     {
         var response = await CheckRequest(request, user, token);
-        // A refusal returns an empty option object rather than null.
-        if (!response.IsSucceeded) return new SelectOptionViewModel<RKey>();
+        // A refusal returns null.
+        if (!response.IsSucceeded) return default;
         var query = await Query(request, user, token);
         return await query.ToSelectOption<TSource, TKey, RKey>(token);
     }
@@ -173,7 +173,7 @@ public abstract class RepositoryPagingAsync<TSource, TRequest, TValidate, TConte
         ClaimsPrincipal user, CancellationToken token = default)
     {
         var response = await CheckRequest(request, user, token);
-        if (!response.IsSucceeded) return new SelectOptionViewModel<TKey>();
+        if (!response.IsSucceeded) return default;
         var query = await Query(request, user, token);
         return await query.ToSelectOption<TSource, TKey>(token);
     }

@@ -364,9 +364,8 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
     {
         // Runs the check before reading a single option.
         var response = await CheckRequest(request, user, token);
-        // On a failed check this returns a new, empty SelectOptionViewModel, not null. A rejected
-        // request therefore comes back non-null, unlike a request that simply finds no row.
-        if (!response.IsSucceeded) return new();
+        // On a failed check this returns null, the same as a request that finds no row.
+        if (!response.IsSucceeded) return default;
         // Reads one option from the filtered query. The request is not passed on here, so only
         // Query's filters decide which row is returned.
         var result = await Query(request).ToSelectOption<TSource, TKey, RKey>(token);
@@ -397,9 +396,8 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
     {
         // Runs the same check as GetSelect with RKey.
         var response = await CheckRequest(request, user, token);
-        // As in the RKey overload, a failed check yields a new empty option object rather than
-        // null.
-        if (!response.IsSucceeded) return new();
+        // As in the RKey overload, a failed check yields null.
+        if (!response.IsSucceeded) return default;
         // Reads one option keyed by TKey from the filtered query.
         var result = await Query(request).ToSelectOption<TSource, TKey>(token);
         return result;
@@ -434,10 +432,11 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
         // call.
         if (id.Equals(default(TKey))) return Task.FromResult<SelectOptionViewModel<RKey>?>(null);
         // This path skips CheckRequest and Query. It reads straight from the set by Id with no
-        // tracking, and neither user nor any status filter is applied.
+        // tracking, and user is not applied; an inactive record is not found.
         return context.Set<TSource>()
                 .AsNoTracking()
                 .Where(d => d.Id.Equals(id))
+                .AsStatus()
                 .ToSelectOption<TSource, TKey, RKey>(token);
     }
 
@@ -466,11 +465,12 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
     {
         // A default id returns null without querying. For long keys this means an id of 0.
         if (id.Equals(default(TKey))) return Task.FromResult<SelectOptionViewModel<TKey>?>(null);
-        // Looks up by Id alone with AsNoTracking, bypassing the request check and the AsStatus
-        // filter used by the other reads.
+        // Looks up by Id alone with AsNoTracking and AsStatus, bypassing the request check used
+        // by the other reads.
         return context.Set<TSource>()
                 .AsNoTracking()
                 .Where(d => d.Id.Equals(id))
+                .AsStatus()
                 .ToSelectOption<TSource, TKey>(token);
     }
 }

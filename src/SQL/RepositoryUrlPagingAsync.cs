@@ -377,9 +377,8 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
     {
         // Runs the check before reading a single option.
         var response = await CheckRequest(request, user, token);
-        // On a failed check this returns a new empty option object, not null. This differs from
-        // the null returned when no row matches.
-        if (!response.IsSucceeded) return new();
+        // On a failed check this returns null, the same as when no row matches.
+        if (!response.IsSucceeded) return default;
         // Query is awaited separately here. Any override of Query may use the user and token
         // passed in.
         var query = await Query(request, user, token);
@@ -413,8 +412,8 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
     {
         // Runs the same check as GetSelect with RKey.
         var response = await CheckRequest(request, user, token);
-        // A failed check yields a new empty option object rather than null.
-        if (!response.IsSucceeded) return new();
+        // A failed check yields null.
+        if (!response.IsSucceeded) return default;
         // Reads one option keyed by TKey from the awaited query.
         var result = await (await Query(request, user, token)).ToSelectOption<TSource, TKey>(token);
         return result;
@@ -448,10 +447,11 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
         // A default id, for example 0 for long, returns null with no database call.
         if (id.Equals(default(TKey))) return Task.FromResult<SelectOptionViewModel<RKey>?>(null);
         // This path skips CheckRequest and the overridable Query. It reads by Id alone with no
-        // tracking, and user is not applied.
+        // tracking, and user is not applied; an inactive record is not found.
         return context.Set<TSource>()
                 .AsNoTracking()
                 .Where(d => d.Id.Equals(id))
+                .AsStatus()
                 .ToSelectOption<TSource, TKey, RKey>(token);
     }
 
@@ -480,11 +480,12 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
     {
         // A default id short-circuits to null without querying.
         if (id.Equals(default(TKey))) return Task.FromResult<SelectOptionViewModel<TKey>?>(null);
-        // Looks up by Id directly on the set, bypassing the request check, Query and AsStatus used
-        // elsewhere.
+        // Looks up by Id directly on the set with AsStatus, bypassing the request check and Query
+        // used elsewhere.
         return context.Set<TSource>()
                 .AsNoTracking()
                 .Where(d => d.Id.Equals(id))
+                .AsStatus()
                 .ToSelectOption<TSource, TKey>(token);
     }
 }

@@ -96,7 +96,7 @@ public class ReadTests
         Assert.Empty((await repository.GetPagings(new ProductRequest { TenantId = 1 }, other)).Items);
         Assert.Empty(await repository.GetLists(new ProductRequest { TenantId = 1 }, other));
         Assert.Null(await repository.Gets(new ProductRequest { Id = ids[0], TenantId = 1 }, other));
-        Assert.Null((await repository.GetSelect(new ProductRequest { TenantId = 1 }, other)).Name);
+        Assert.Null(await repository.GetSelect(new ProductRequest { TenantId = 1 }, other));
         Assert.Empty(await repository.GetSelects<string>(new ProductRequest { TenantId = 1 }, other));
         Assert.Empty(await repository.GetLists(new ProductRequest { TenantId = 1 }));
 
@@ -142,6 +142,7 @@ public class ReadTests
         Assert.Equal(ids[0].ToString(), (await repository.GetSelects<string>(new ProductRequest())).Single().Id);
         Assert.Equal("b", (await repository.GetSelectById(ids[1])).Name);
         Assert.Empty((await repository.GetPagings(new ProductRequest { TenantId = 1 }, Db.User(6, 2))).Items);
+        Assert.Null(await repository.GetSelect(new ProductRequest { TenantId = 1 }, Db.User(6, 2)));
         Assert.Null(await repository.GetPagings(0, new ProductRequest()));
     }
 }

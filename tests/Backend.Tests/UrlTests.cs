@@ -127,10 +127,11 @@ public class UrlTests
         Assert.Equal("b", (await repository.GetSelectById(b)).Name);
         Assert.Equal(a.ToString(), (await repository.GetSelectById<string>(a)).Id);
         Assert.Null(await repository.GetSelectById(0));
+        Assert.Null(await repository.GetSelectById(context.Products.Single(d => d.Status < 0).Id));
 
         Assert.Empty((await repository.GetPagings(new ProductRequest { TenantId = 1 }, other)).Items);
         Assert.Empty(await repository.GetLists<ProductView>(new ProductRequest { TenantId = 1 }, other));
-        Assert.Null((await repository.GetSelect(new ProductRequest { TenantId = 1 }, other)).Name);
+        Assert.Null(await repository.GetSelect(new ProductRequest { TenantId = 1 }, other));
         Assert.Null(await repository.GetPagings(0, new ProductRequest()));
     }
 
@@ -157,9 +158,13 @@ public class UrlTests
         Assert.Equal("b", (await repository.GetSelectById(b)).Name);
         Assert.Equal(a.ToString(), (await repository.GetSelectById<string>(a)).Id);
         Assert.Null(await repository.GetSelectById<string>(0));
+        var gone = context.Products.Single(d => d.Status < 0).Id;
+        Assert.Null(await repository.GetSelectById(gone));
+        Assert.Null(await repository.GetSelectById<string>(gone));
 
         Assert.Empty((await repository.GetPagings(new ProductRequest { TenantId = 1 }, other)).Items);
         Assert.Null(await repository.Gets(new ProductRequest { TenantId = 1 }, other));
+        Assert.Null(await repository.GetSelect(new ProductRequest { TenantId = 1 }, other));
         Assert.Empty(await repository.GetSelects(new ProductRequest { TenantId = 1 }, other));
         Assert.Equal(2, (await repository.GetLists(new ProductRequest { TenantId = 1 }, Db.User(6, 2, "full"))).Count);
     }
