@@ -66,16 +66,16 @@ public static class TrackingExtentions
             }
         }
 
-        // The end count is refreshed only when the start count changed, so a changed DateEnded
-        // alone keeps its old EndedMinuteCount.
+        // The start count is rewritten only when it changed; the end count is refreshed on every
+        // save, so a changed DateEnded alone still gets its EndedMinuteCount.
         if (item.Entity is IDateRangeCount dateRangeCount)
         {
             var startedMinuteCount = dateRangeCount.DateStarted.ToMinuteCount();
             if (startedMinuteCount != dateRangeCount.StartedMinuteCount)
             {
                 dateRangeCount.StartedMinuteCount = startedMinuteCount;
-                dateRangeCount.EndedMinuteCount = dateRangeCount.DateEnded.ToMinuteCount();
             }
+            dateRangeCount.EndedMinuteCount = dateRangeCount.DateEnded.ToMinuteCount();
         }
 
         // Ids are assigned here, before the entity is saved, when still at 0 or the empty Guid.

@@ -42,6 +42,7 @@ public class WriteTests
             var product = context.Products.Single(d => d.Id == stored.Id);
             product.Name = "b";
             product.Tracking(9);
+            context.Visits.Single(d => d.StartedMinuteCount > 0).DateEnded = new DateTime(2026, 1, 2, 4, 4, 0);
             Thread.Sleep(20);
             await context.SaveChangesAsync();
         }
@@ -50,6 +51,8 @@ public class WriteTests
             var updated = context.Products.Single(d => d.Id == stored.Id);
             Assert.Equal((7L, 9L, stored.DateCreated), (updated.UserCreated, updated.UserUpdated, updated.DateCreated));
             Assert.True(updated.DateUpdated > stored.DateUpdated);
+            var visit = context.Visits.Single(d => d.StartedMinuteCount > 0);
+            Assert.Equal(visit.StartedMinuteCount + 60, visit.EndedMinuteCount);
         }
     }
 
