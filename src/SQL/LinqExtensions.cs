@@ -115,8 +115,8 @@ namespace MIROVIA.SQL
         public static IQueryable<TSource> Where<TSource, TKey>(this IQueryable<TSource> query, Expression<Func<TSource, TKey>> property, TKey value, ExpressionType opera = ExpressionType.Equal)
         {
             // A default value means "no filter", so 0, null or false can never be searched for
-            // this way. A null value throws here.
-            if (!value.Equals(default(TKey)))
+            // this way.
+            if (!Equals(value, default(TKey)))
             {
                 var constant = Expression.Constant(value, typeof(TKey));
 

@@ -37,6 +37,7 @@ public class HelperTests
         Assert.True(await products.AnyCode("A", 0L));
 
         Assert.Equal("abc", Names(products.Where(d => d.Skin, 0)));
+        Assert.Equal("abc", Names(products.Where(d => d.Code, (string)null)));
         var expected = new[] { (ExpressionType.Equal, "b"), (ExpressionType.GreaterThan, "c"), (ExpressionType.GreaterThanOrEqual, "bc"), (ExpressionType.LessThan, "a"), (ExpressionType.LessThanOrEqual, "ab"), (ExpressionType.NotEqual, "ac") };
         Assert.Equal(expected, expected.Select(e => (e.Item1, Names(products.Where(d => d.Skin, 2, e.Item1)))));
 
