@@ -11,7 +11,7 @@ namespace MIROVIA.Core
         /// <summary>
         /// Đang xử lý hay chưa
         /// </summary>
-        bool IsProcess { get; set; } = false;
+        bool IsProcess = false;
 
         /// <summary>
         /// Huỷ bỏ tác vụ trước đó
@@ -19,8 +19,9 @@ namespace MIROVIA.Core
         /// <param name="token"></param>
         protected static void RefreshToken(ref CancellationTokenSource token)
         {
-            // Disposing the old source before replacing it releases its resources; callers holding
-            // the old token keep the old instance, which is not cancelled here, only disposed.
+            // The old source is cancelled, so a task still holding its token stops, and disposed
+            // before it is replaced.
+            token?.Cancel();
             token?.Dispose();
             token = new CancellationTokenSource();
         }
@@ -33,10 +34,10 @@ namespace MIROVIA.Core
         /// <returns></returns>
         public async Task<R> Queue<R>(Func<Task<R>> FuncAsync)
         {
-            if (IsProcess)
+            if (Interlocked.Exchange(ref IsProcess, true))
             {
                 int _time = 0;
-                while (IsProcess && _time < 600)
+                while (Interlocked.Exchange(ref IsProcess, true) && _time < 600)
                 {
                     // Polls every 25 ms for at most 600 rounds, so a caller waits about 15 seconds
                     // and then runs anyway even if the flag is still set.
@@ -45,14 +46,16 @@ namespace MIROVIA.Core
                 }
             }
 
-            // The flag is checked and set without a lock, so two callers that both see it false
-            // can run together.
+            // The flag is checked and set in one step above, so of two callers that find it unset
+            // only one goes on; the other waits.
             IsProcess = true;
-            R response = await FuncAsync();
-            // If FuncAsync throws, this line is skipped and the flag stays true, making later
-            // callers wait the full 15 seconds.
-            IsProcess = false;
-            return response;
+            try
+            {
+                R response = await FuncAsync();
+                return response;
+            }
+            // The flag is cleared even when FuncAsync throws, so later callers do not wait.
+            finally { IsProcess = false; }
         }
     }
 }

@@ -14,7 +14,10 @@ public class CoreTests
         [Range(0, 10)] public int Count { get; set; }
     }
 
-    class ItemRepository : MIROVIA.Core.RepositoryBase<Product, Item, long> { }
+    class ItemRepository : MIROVIA.Core.RepositoryBase<Product, Item, long>
+    {
+        public static void Refresh(ref CancellationTokenSource token) => RefreshToken(ref token);
+    }
 
     [Fact]
     public async Task ValidateModel_checks_tenant_rights_code_and_annotations()
@@ -35,7 +38,7 @@ public class CoreTests
     }
 
     [Fact]
-    public async Task Queue_runs_overlapping_calls_one_after_the_other()
+    public async Task Queue_runs_overlapping_calls_one_after_the_other_and_RefreshToken_cancels_the_old_token()
     {
         var repository = new ItemRepository();
         var log = new List<string>();
@@ -45,5 +48,16 @@ public class CoreTests
 
         Assert.Equal((1, 2), (await first, await second));
         Assert.Equal(new[] { "first done", "second started" }, log);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => repository.Queue<int>(() => throw new InvalidOperationException()));
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        Assert.Equal(3, await repository.Queue(() => Task.FromResult(3)));
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5));
+
+        var source = new CancellationTokenSource();
+        var token = source.Token;
+        ItemRepository.Refresh(ref source);
+        Assert.True(token.IsCancellationRequested);
+        Assert.False(source.Token.IsCancellationRequested);
     }
 }
