@@ -73,12 +73,17 @@ public abstract class NDbContext<TContext, TContextOptionsBuilder> : DbContext w
 
     public async Task<SqlDataReader> ExecuteDataReader(string query, CancellationToken token = default)
     {
-        // The connection is not disposed here. CommandBehavior.CloseConnection closes it when the
-        // caller disposes the returned reader, so the caller must dispose the reader.
+        // The connection is disposed here only when opening or reading fails. Otherwise
+        // CommandBehavior.CloseConnection closes it when the caller disposes the returned reader,
+        // so the caller must dispose the reader.
         var connection = new SqlConnection(ConnectionString);
         using var command = new SqlCommand(query, connection);
-        await connection.OpenAsync(token);
-        return await command.ExecuteReaderAsync(CommandBehavior.CloseConnection, token);
+        try
+        {
+            await connection.OpenAsync(token);
+            return await command.ExecuteReaderAsync(CommandBehavior.CloseConnection, token);
+        }
+        catch { connection.Dispose(); throw; }
     }
 
     public async Task<DataSet> ExecuteDataSet(string query, string[]? rShips = null, CancellationToken token = default) => await ExecuteDataSet(query, null, rShips, token);
@@ -97,10 +102,19 @@ public abstract class NDbContext<TContext, TContextOptionsBuilder> : DbContext w
         await connection.CloseAsync();
 
         // Relationship queries run only when the first fill returned exactly one table. Each pass
-        // replaces the dataset rather than adding to it, so only the last rShip's result survives.
+        // returns the main rows again and then its relationship's rows, which are added here as
+        // the next tables.
         if (dataset.Tables.Count == 1)
             foreach (var rShip in rShips) 
-                dataset = await ExecuteDataSet(query.InsertInto(rShip), token: token);
+            {
+                var tables = (await ExecuteDataSet(query.InsertInto(rShip), token: token)).Tables;
+                for (int i = 1; i < tables.Count; i++)
+                {
+                    var table = tables[i].Copy();
+                    table.TableName = $"Table{dataset.Tables.Count}";
+                    dataset.Tables.Add(table);
+                }
+            }
 
         if (!string.IsNullOrWhiteSpace(paging))
             dataset.Tables.Add(await ExecuteDataTable($"SELECT * FROM ({paging}) AS a", token));

@@ -42,8 +42,9 @@ namespace MIROVIA.SQL
             if (model is not null) return model;
             var modelUrl = await context.Set<CM_Url>().AsNoTracking().FirstOrDefaultAsync(d => d.Url == url);
             // This fallback returns a tracked entity, unlike the no-tracking lookups above. It
-            // returns null if the former-address row points to a record that no longer exists.
-            return modelUrl is not null ? await context.Set<TSource>().FindAsync(modelUrl.ParentId) : null;
+            // returns null if the former-address row points to a record that no longer exists. The
+            // stored key is text, so it is converted back to TKey before the lookup.
+            return modelUrl is not null ? await context.Set<TSource>().FindAsync(System.ComponentModel.TypeDescriptor.GetConverter(typeof(TKey)).ConvertFromInvariantString(modelUrl.ParentId)) : null;
         }
 
         /// <summary>
