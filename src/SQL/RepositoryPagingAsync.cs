@@ -167,7 +167,7 @@ public abstract class RepositoryPagingAsync<TSource, TRequest, TValidate, TConte
     }
 
     public virtual Task<SelectOptionViewModel<TKey>> GetSelect(TRequest request, CancellationToken token = default)
-        => GetSelect<TKey>(request, default, token);
+        => GetSelect(request, default, token);
 
     public virtual async Task<SelectOptionViewModel<TKey>> GetSelect(TRequest request,
         ClaimsPrincipal user, CancellationToken token = default)

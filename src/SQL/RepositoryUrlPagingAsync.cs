@@ -396,7 +396,7 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
     /// <param name="token"></param>
     /// <returns></returns>
     public virtual Task<SelectOptionViewModel<TKey>?> GetSelect(TRequest request, CancellationToken token = default)
-        => GetSelect<TKey>(request, default(ClaimsPrincipal), token);
+        => GetSelect(request, default(ClaimsPrincipal), token);
     /// <summary>
     /// Lấy 1 phần tử lựa chọn từ yêu cầu
     /// <para>Tên định danh mặc định là KEY do <typeparamref name="TRequest"/>.<see cref="IRequestBase{TKey}.Id"/></para>

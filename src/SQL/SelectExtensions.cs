@@ -106,11 +106,11 @@ namespace MIROVIA.SQL
                     // target.
                     var p = typeof(TResult).GetMember(d.Name)[0];
                     // A mapped source name takes precedence over the matching field name; with
-                    // several pairs for one result name, the first wins.
-                    var name = maps?.Where(e => e.Item2 == d.Name).Select(d => d.Item1).FirstOrDefault() ?? d.Name;
+                    // several pairs for one result name, the first whose source name exists wins.
+                    var name = maps?.Where(e => e.Item2 == d.Name && sourceProperties.Any(f => f.Name == e.Item1)).Select(d => d.Item1).FirstOrDefault() ?? d.Name;
 
-                    // A mapping whose source name does not exist is filtered out above, so only
-                    // real source properties are read here.
+                    // A mapping whose source name does not exist is passed over, here and above, so
+                    // only real source properties are read here.
                     return Expression.Bind(p, Expression.Property(s, name));
                 }).OfType<MemberBinding>();
 
