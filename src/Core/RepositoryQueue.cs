@@ -46,13 +46,11 @@ namespace MIROVIA.Core
                 }
             }
 
-            // The flag is checked and set in one step above, so of two callers that find it unset
+            // The flag was checked and set in one step above, so of two callers that find it unset
             // only one goes on; the other waits.
-            IsProcess = true;
             try
             {
-                R response = await FuncAsync();
-                return response;
+                return await FuncAsync();
             }
             // The flag is cleared even when FuncAsync throws, so later callers do not wait.
             finally { IsProcess = false; }
