@@ -28,29 +28,29 @@ namespace MIROVIA.Core
             if (user != null)
             {
                 // Gán TenantId
-                if (model is ITenant classModel && classModel.TenantId == 0)
-                    classModel.TenantId = user.GetTenantId();
+                if (model is ITenant tenant && tenant.TenantId == 0)
+                    tenant.TenantId = user.GetTenantId();
 
                 // Kiểm tra TenantId
-                if (model is ITenant classValidate && classValidate.TenantId != user.GetTenantId() && !user.IsInRole("full"))
+                if (model is ITenant otherTenant && otherTenant.TenantId != user.GetTenantId() && !user.IsInRole("full"))
                     return Task.FromResult(new Response("Bạn không có quyền này"));
             }
 
             // Kiểm tra
-            if (model is IEditRemove classBase)
+            if (model is IEditRemove editRemove)
             {
                 // Cập nhật
-                if (active == 1 && !classBase.IsEdit)
+                if (active == 1 && !editRemove.IsEdit)
                     return Task.FromResult(new Response("Bạn không có quyền này"));
 
                 // Xoá
-                if (active == -2 && !classBase.IsRemove)
+                if (active == -2 && !editRemove.IsRemove)
                     return Task.FromResult(new Response("Bạn không có quyền này"));
             }
 
             // Gán Code từ Name
-            if (model is INameCode classCode && string.IsNullOrEmpty(classCode.Code))
-                classCode.Code = classCode.Name?.GetCodeByName();
+            if (model is INameCode nameCode && string.IsNullOrEmpty(nameCode.Code))
+                nameCode.Code = nameCode.Name?.GetCodeByName();
 
             // The tenant, rights and code steps run before the model's own Validate, so Validate
             // sees the filled TenantId and Code; active 1 means edit and -2 means delete.

@@ -36,13 +36,13 @@ namespace MIROVIA.Core
         {
             if (Interlocked.Exchange(ref IsProcess, true))
             {
-                int _time = 0;
-                while (Interlocked.Exchange(ref IsProcess, true) && _time < 600)
+                int rounds = 0;
+                while (Interlocked.Exchange(ref IsProcess, true) && rounds < 600)
                 {
                     // Polls every 25 ms for at most 600 rounds, so a caller waits about 15 seconds
                     // and then runs anyway even if the flag is still set.
                     await Task.Delay(25);
-                    _time++;
+                    rounds++;
                 }
             }
 

@@ -5,9 +5,9 @@ namespace MIROVIA.Core
     /// <summary>
     /// Adds a Name whose type is chosen by the caller, on top of the tenant and type fields.
     /// </summary>
-    public class TenantModelBase<KKey, TKey> : TenantModelBase<TKey>
+    public class TenantModelBase<TName, TKey> : TenantModelBase<TKey>
     {
-        public KKey Name { set; get; }
+        public TName Name { set; get; }
     }
     public class TenantModelBase : TenantModelBase<long>
     {

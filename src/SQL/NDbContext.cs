@@ -14,12 +14,12 @@ public abstract class NDbContext<TContext> : NDbContext<TContext, DbContextOptio
     protected NDbContext(ConfigurationBase configuration) : base(configuration) { }
 }
 
-public abstract class NDbContext<TContext, TContextOptionsBuilder> : DbContext where TContext : DbContext where TContextOptionsBuilder : DbContextOptions
+public abstract class NDbContext<TContext, TContextOptions> : DbContext where TContext : DbContext where TContextOptions : DbContextOptions
 {
     protected readonly string ConnectionString;
     protected readonly ConfigurationBase Configuration;
 
-    public NDbContext(TContextOptionsBuilder options, ConfigurationBase configuration) : base(options)
+    public NDbContext(TContextOptions options, ConfigurationBase configuration) : base(options)
     {
         Configuration = configuration;
         ConnectionString = configuration.ConnectionString;
@@ -127,9 +127,9 @@ public abstract class NDbContext<TContext, TContextOptionsBuilder> : DbContext w
         using var connection = new SqlConnection(ConnectionString);
         using var command = new SqlCommand(query, connection);
         using var dataAdapter = new SqlDataAdapter(command);
-        var dataset = new DataTable();
+        var table = new DataTable();
         await connection.OpenAsync(token);
-        dataAdapter.Fill(dataset);
-        return dataset;
+        dataAdapter.Fill(table);
+        return table;
     }
 }

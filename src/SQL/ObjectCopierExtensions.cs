@@ -22,18 +22,18 @@ namespace MIROVIA.SQL
         {
             // Result properties are indexed by name, so a source property is copied only when a
             // result property has exactly the same name.
-            Dictionary<string, PropertyDescriptor> dicTResult = new();
+            Dictionary<string, PropertyDescriptor> resultProperties = new();
             PropertyDescriptorCollection ptorsTResult = TypeDescriptor.GetProperties(typeof(TResult));
             foreach (PropertyDescriptor prop in ptorsTResult)
-                dicTResult.Add(prop.Name, prop);
+                resultProperties.Add(prop.Name, prop);
 
             PropertyDescriptorCollection ptorsTSource = TypeDescriptor.GetProperties(typeof(TSource));
             foreach (PropertyDescriptor prop in ptorsTSource)
             {
                 // Source properties with no same-named counterpart are skipped; the copy goes
                 // through SetValue, so a type mismatch between matching names throws.
-                if (dicTResult.ContainsKey(prop.Name))
-                    dicTResult[prop.Name].SetValue(result, prop.GetValue(source));
+                if (resultProperties.ContainsKey(prop.Name))
+                    resultProperties[prop.Name].SetValue(result, prop.GetValue(source));
             }
 
             // Returns the same instance that was passed in, filled in place rather than newly
@@ -78,8 +78,8 @@ namespace MIROVIA.SQL
             };
             // Only what the JSON serializer writes survives, by default public readable
             // properties, so other state is lost in the copy.
-            var re = JsonSerializer.Serialize(source, options);
-            return JsonSerializer.Deserialize<TSource>(re, options);
+            var json = JsonSerializer.Serialize(source, options);
+            return JsonSerializer.Deserialize<TSource>(json, options);
         }
     }
 }

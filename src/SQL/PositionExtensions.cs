@@ -51,20 +51,20 @@ namespace MIROVIA.SQL
         {
             // An id not in the list falls back to a fresh item, so the shift below is measured
             // from that item's default position and compared against its default Id.
-            var dd = sources.FirstOrDefault(d => d.Id.Equals(id)) ?? new NPosition<TKey>();
+            var target = sources.FirstOrDefault(d => d.Id.Equals(id)) ?? new NPosition<TKey>();
             // Moving down pushes every other item at or after the target's position one step
             // later, so the target keeps its slot and a tie with it is broken in its favour;
             // moving up pulls items at or before it one step earlier.
-            if (isDown) sources.Where(d => d.Position >= dd.Position && !d.Id.Equals(dd.Id)).ToList().ForEach(d => d.Position++);
-            else sources.Where(d => d.Position <= dd.Position && !d.Id.Equals(dd.Id)).ToList().ForEach(d => d.Position--);
+            if (isDown) sources.Where(d => d.Position >= target.Position && !d.Id.Equals(target.Id)).ToList().ForEach(d => d.Position++);
+            else sources.Where(d => d.Position <= target.Position && !d.Id.Equals(target.Id)).ToList().ForEach(d => d.Position--);
             // Renumbering restarts at 1 so gaps and negative values left by the shift collapse
             // into a dense sequence, e.g. positions 0, 2, 3 become 1, 2, 3.
-            var id_ = 1;
+            var position = 1;
             // The sort is stable, so items that still share a position keep their list order. The
             // caller gets a new list; the objects in it are the same ones held by the original
             // list.
             sources = sources.OrderBy(d => d.Position).ToList();
-            sources.ForEach(d => d.Position = id_++);
+            sources.ForEach(d => d.Position = position++);
             return sources;
         }
 

@@ -25,12 +25,12 @@ namespace MIROVIA.SQL
     /// <summary>
     /// Khởi tạo Cơ sở dữ liệu (Repository, IDisposable)
     /// </summary>
-    /// <typeparam name="TSoruce">Bảng cần thay đổi</typeparam>
+    /// <typeparam name="TSource">Bảng cần thay đổi</typeparam>
     /// <typeparam name="TValidate">Dữ liệu cần thay đổi</typeparam>
     /// <typeparam name="TContext">DbContext</typeparam>
     /// <typeparam name="TKey">Kiểu Id</typeparam>
-    public abstract class RepositoryActive<TSoruce, TValidate, TContext, TKey> : Repository<TSoruce, TValidate, TContext, TKey>
-        where TSoruce : class, ITracking<TKey>
+    public abstract class RepositoryActive<TSource, TValidate, TContext, TKey> : Repository<TSource, TValidate, TContext, TKey>
+        where TSource : class, ITracking<TKey>
         where TValidate : class
         where TKey : struct
         where TContext : DbContext, INDbContext
@@ -58,7 +58,7 @@ namespace MIROVIA.SQL
         /// <param name="userId"></param>
         /// <param name="isActive"></param>
         /// <returns></returns>
-        public Task<Response> Inserts(TSoruce model, long userId, bool isActive) => InsertsBase(model, isActive, userId, null);
+        public Task<Response> Inserts(TSource model, long userId, bool isActive) => InsertsBase(model, isActive, userId, null);
 
         /// <summary>
         /// Thêm phủ quyết
@@ -67,7 +67,7 @@ namespace MIROVIA.SQL
         /// <param name="user"></param>
         /// <param name="isActive"></param>
         /// <returns></returns>
-        public Task<Response> Inserts(TSoruce model, ClaimsPrincipal user, bool isActive) => InsertsBase(model, isActive, user.GetUserId(), user);
+        public Task<Response> Inserts(TSource model, ClaimsPrincipal user, bool isActive) => InsertsBase(model, isActive, user.GetUserId(), user);
 
         /// <summary>
         /// Thêm phủ quyết
@@ -96,7 +96,7 @@ namespace MIROVIA.SQL
         /// <param name="user"></param>
         /// <param name="isActive"></param>
         /// <returns></returns>
-        public Task<Response> Updates(TSoruce model, ClaimsPrincipal user, bool isActive = true) => UpdatesBase(model, isActive, user.GetUserId(), user);
+        public Task<Response> Updates(TSource model, ClaimsPrincipal user, bool isActive = true) => UpdatesBase(model, isActive, user.GetUserId(), user);
 
         /// <summary>
         /// Sửa phủ quyết
@@ -105,7 +105,7 @@ namespace MIROVIA.SQL
         /// <param name="userId"></param>
         /// <param name="isActive"></param>
         /// <returns></returns>
-        public Task<Response> Updates(TSoruce model, long userId, bool isActive = true) => UpdatesBase(model, isActive, userId, null);
+        public Task<Response> Updates(TSource model, long userId, bool isActive = true) => UpdatesBase(model, isActive, userId, null);
 
         /// <summary>
         /// Sửa phủ quyết
@@ -138,7 +138,7 @@ namespace MIROVIA.SQL
         {
             // The record is loaded before deleting so DeletesBase can check rights and make a
             // backup from the stored values; a missing id gives a null model.
-            TSoruce model = await GetById(id, true);
+            TSource model = await GetById(id, true);
             return await DeletesBase(model, isActive, user.GetUserId(), user);
         }
 
@@ -153,7 +153,7 @@ namespace MIROVIA.SQL
         {
             // Same as the overload taking a user, but without a ClaimsPrincipal, so no tenant
             // check is run.
-            TSoruce model = await GetById(id, true);
+            TSource model = await GetById(id, true);
             return await DeletesBase(model, isActive, userId, null);
         }
     }

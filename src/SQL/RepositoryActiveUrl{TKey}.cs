@@ -91,12 +91,12 @@ namespace MIROVIA.SQL
             await base.Update(model, modelOld, userId);
             if (model.Url != modelOld.Url)
             {
-                string s = await ChangeUrl(model.Url, modelOld.Id.ToString());
+                string newUrl = await ChangeUrl(model.Url, modelOld.Id.ToString());
                 // If the normalised or altered address is the old address again, nothing changes
                 // and no former-address row is written.
-                if (s != modelOld.Url)
+                if (newUrl != modelOld.Url)
                 {
-                    model.Url = s;
+                    model.Url = newUrl;
                     await InsertUrl(modelOld.Url, model.Id.ToString(), userId);
                 }
             }

@@ -5,12 +5,12 @@ namespace MIROVIA.SQL
     /// <summary>
     /// Cơ sở dữ liệu (RepositoryActive, IDisposable)
     /// </summary>
-    /// <typeparam name="TSoruce"></typeparam>
+    /// <typeparam name="TSource"></typeparam>
     /// <typeparam name="TRequest"></typeparam>
     /// <typeparam name="TValidate"></typeparam>
     /// <typeparam name="TContext"></typeparam>
-    public abstract class RepositoryActivesSelect<TSoruce, TRequest, TValidate, TContext> : RepositoryActivesSelect<TSoruce, TRequest, TValidate, TContext, long>
-        where TSoruce : class, ITracking<long>
+    public abstract class RepositoryActivesSelect<TSource, TRequest, TValidate, TContext> : RepositoryActivesSelect<TSource, TRequest, TValidate, TContext, long>
+        where TSource : class, ITracking<long>
         where TRequest : IRequestBase<long>
         where TValidate : class
         where TContext : DbContext, INDbContext

@@ -69,8 +69,8 @@ namespace MIROVIA.SQL
         }
         public Task InsertActives<TResult>(TResult model, int active, string content = null, ClaimsPrincipal user = null, CancellationToken token = default) where TResult : IId<TKey>
         {
-            CM_Active model1 = model.CreateActiveModel<TResult, TKey>(active, content);
-            return InsertActive(model1, user, token);
+            CM_Active activeModel = model.CreateActiveModel<TResult, TKey>(active, content);
+            return InsertActive(activeModel, user, token);
         }
         public void InsertActivesSaveThread<TResult>(TResult model, int active, string content = null, ClaimsPrincipal user = null, CancellationToken token = default) where TResult : IId<TKey>
         {
@@ -98,10 +98,10 @@ namespace MIROVIA.SQL
             if (IsOtherTenant(model, user)) return Task.FromResult(new Response("Bạn không có quyền này"));
             // Edit and remove rights are checked before the model's own Validate. The first
             // failure is returned.
-            if (model is IEditRemove t)
+            if (model is IEditRemove editRemove)
             {
-                if (active == (int)Active_Enum.Edit && !t.IsEdit) return Task.FromResult(new Response("Bạn không có quyền này"));
-                if (active == (int)Active_Enum.Remove && !t.IsRemove) return Task.FromResult(new Response("Bạn không có quyền này"));
+                if (active == (int)Active_Enum.Edit && !editRemove.IsEdit) return Task.FromResult(new Response("Bạn không có quyền này"));
+                if (active == (int)Active_Enum.Remove && !editRemove.IsRemove) return Task.FromResult(new Response("Bạn không có quyền này"));
             }
             return Task.FromResult(model.Validate());
         }

@@ -58,15 +58,15 @@ namespace MIROVIA.SQL {
 		}
 		protected override async Task<string> ChangeUrl (string url, TKey id = default, CancellationToken token = default) {
 			if(string.IsNullOrEmpty(url)) return null;
-			string x = url.ToUrl(96);
+			string newUrl = url.ToUrl(96);
 			// Repeats ChangeUrl until no other record holds the address; the record's own id is
 			// excluded so it keeps its own address.
 			while (await (
 				from d in context.Set<TSource>()
-				where x == d.Url && !d.Id.Equals(id)
+				where newUrl == d.Url && !d.Id.Equals(id)
 				select true
-			).AnyAsync(token)) x = x.ChangeUrl();
-			return x;
+			).AnyAsync(token)) newUrl = newUrl.ChangeUrl();
+			return newUrl;
 		}
 	}
 }

@@ -56,20 +56,20 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
     {
         // The stored copy is read untracked before the incoming values are attached. It is the
         // baseline for change detection and for the activity log.
-        var model2 = await GetById<TResult>(model.Id, token);
+        var modelOld = await GetById<TResult>(model.Id, token);
         var source = model.CloneModel<TResult, TSource>();
         context.Set<TSource>().Attach(source);
 
         bool isUrl = model is IUrl;
-        var properties2 = TypeDescriptor.GetProperties(typeof(TResult));
-        foreach (PropertyDescriptor property in properties2)
+        var properties = TypeDescriptor.GetProperties(typeof(TResult));
+        foreach (PropertyDescriptor property in properties)
         {
             // A null value on either side is compared as an empty string, so null against null or
             // against a stored empty string counts as unchanged.
-            if ((property.GetValue(model) ?? string.Empty).Equals(property.GetValue(model2) ?? string.Empty)) continue;
+            if ((property.GetValue(model) ?? string.Empty).Equals(property.GetValue(modelOld) ?? string.Empty)) continue;
             if (isUrl && property.Name == nameof(IUrl.Url) && source is IUrl urlSource)
             {
-                var old = property.GetValue(model2)?.ToString();
+                var old = property.GetValue(modelOld)?.ToString();
                 var url = property.GetValue(model)?.ToString();
                 if (old != url)
                 {
@@ -90,18 +90,18 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
         // writes nothing and logs nothing.
         if (context.Entry(source).State == EntityState.Modified)
         {
-            if (source is ITrackingBase ttSource)
+            if (source is ITrackingBase trackingSource)
             {
-                ttSource.UserUpdated = user.GetUserId();
+                trackingSource.UserUpdated = user.GetUserId();
                 // UserUpdated is flagged explicitly because it belongs to the source entity, not
                 // necessarily to TResult's properties.
                 context.Entry(source).Property("UserUpdated").IsModified = true;
             }
             await context.SaveChangesAsync(token);
-            InsertActivesSaveThread(model2, model, user: user, token: token);
+            InsertActivesSaveThread(modelOld, model, user: user, token: token);
             // A smaller new position makes isDown true, e.g. moving from 5 to 2 shifts the others
             // down.
-            if (model2 is IPosition && !(model2.GetPosition() == source.GetPosition())) ProcessPositionSaveThread(source.Id, source.GetPosition() < model2.GetPosition(), token);
+            if (modelOld is IPosition && !(modelOld.GetPosition() == source.GetPosition())) ProcessPositionSaveThread(source.Id, source.GetPosition() < modelOld.GetPosition(), token);
         }
         return new();
     }

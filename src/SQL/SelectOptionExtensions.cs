@@ -135,22 +135,22 @@ namespace MIROVIA.SQL
         /// <returns></returns>
         public static TResult ChangeType<TResult>(this object source)
         {
-            var value = typeof(TResult);
+            var type = typeof(TResult);
             // Convert.ChangeType does not accept a nullable target type, so the underlying type is
             // used instead.
-            if (value.IsGenericType && value.GetGenericTypeDefinition().Equals(typeof(Nullable<>)))
+            if (type.IsGenericType && type.GetGenericTypeDefinition().Equals(typeof(Nullable<>)))
             {
                 // A null source becomes a null result only for a nullable target; for other
                 // targets it goes on to Convert.ChangeType.
                 if (source == null) return default;
                 else
                 {
-                    value = Nullable.GetUnderlyingType(value);
+                    type = Nullable.GetUnderlyingType(type);
                 }
             }
             // The source must implement IConvertible unless it already has the target type;
             // otherwise the conversion throws.
-            return (TResult)Convert.ChangeType(source, value);
+            return (TResult)Convert.ChangeType(source, type);
         }
     }
 
