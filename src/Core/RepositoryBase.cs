@@ -40,11 +40,11 @@ namespace MIROVIA.Core
             if (model is IEditRemove editRemove)
             {
                 // Cập nhật
-                if (active == 1 && !editRemove.IsEdit)
+                if (active == (int)Active_Enum.Edit && !editRemove.IsEdit)
                     return Task.FromResult(new Response("Bạn không có quyền này"));
 
                 // Xoá
-                if (active == -2 && !editRemove.IsRemove)
+                if (active == (int)Active_Enum.Remove && !editRemove.IsRemove)
                     return Task.FromResult(new Response("Bạn không có quyền này"));
             }
 

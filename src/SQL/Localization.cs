@@ -8,10 +8,10 @@ public abstract class Localization<TSource, TValidate, TContext, TKey> : Reposit
     {
         // A null list and an empty list both return the same "Data is empty" response without
         // touching the context.
-        if ((models?.Count ?? 0) <= 0) return new Response($"Data is empty");
+        if ((models?.Count ?? 0) <= 0) return new Response("Data is empty");
         foreach (var model in models ?? new())
         {
-            if ((model as TSource) == null) continue;
+            if (model == null) continue;
             context.Set<TSource>().Add(model);
         }
         var response = await context.SaveChangesAsync(token).GetResponse();

@@ -23,12 +23,10 @@ namespace MIROVIA.SQL
             // Result properties are indexed by name, so a source property is copied only when a
             // result property has exactly the same name.
             Dictionary<string, PropertyDescriptor> resultProperties = new();
-            PropertyDescriptorCollection ptorsTResult = TypeDescriptor.GetProperties(typeof(TResult));
-            foreach (PropertyDescriptor prop in ptorsTResult)
+            foreach (PropertyDescriptor prop in TypeDescriptor.GetProperties(typeof(TResult)))
                 resultProperties.Add(prop.Name, prop);
 
-            PropertyDescriptorCollection ptorsTSource = TypeDescriptor.GetProperties(typeof(TSource));
-            foreach (PropertyDescriptor prop in ptorsTSource)
+            foreach (PropertyDescriptor prop in TypeDescriptor.GetProperties(typeof(TSource)))
             {
                 // Source properties with no same-named counterpart are skipped; the copy goes
                 // through SetValue, so a type mismatch between matching names throws.

@@ -122,8 +122,7 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
         if (!response.IsSucceeded) return new();
         // The outer await obtains the IQueryable from the overridable async Query. The inner
         // ToListAsync then pages it using the settings on the request.
-        var result = await (await Query(request, user, token)).ToListAsync(request, token);
-        return result;
+        return await (await Query(request, user, token)).ToListAsync(request, token);
     }
 
     /// <summary>
@@ -153,8 +152,7 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
         // A rejected request yields an empty list.
         if (!response.IsSucceeded) return new();
         // Plain ToListAsync ignores the paging fields, so only Query's filters limit the rows.
-        var result = await (await Query(request, user, token)).ToListAsync(token);
-        return result;
+        return await (await Query(request, user, token)).ToListAsync(token);
     }
 
     /// <summary>
@@ -183,8 +181,7 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
         // from no match.
         if (!response.IsSucceeded) return default;
         // Takes the first row in Query's order. Any further matches are dropped silently.
-        var result = await (await Query(request, user, token)).FirstOrDefaultAsync(token);
-        return result;
+        return await (await Query(request, user, token)).FirstOrDefaultAsync(token);
     }
 
     /// <summary>
@@ -215,10 +212,9 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
         if (!response.IsSucceeded) return new();
         // Query is awaited first, then projected with Select and paged by the request. Filtering
         // still runs on TSource before the projection.
-        var result = await (await Query(request, user, token))
+        return await (await Query(request, user, token))
             .Select<TSource, TResult>()
             .ToListAsync(request, token);
-        return result;
     }
 
     /// <summary>
@@ -250,10 +246,9 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
         if (!response.IsSucceeded) return new();
         // The projection is applied to the awaited query. No paging is applied, only Query's
         // filters.
-        var result = await (await Query(request, user, token))
+        return await (await Query(request, user, token))
             .Select<TSource, TResult>()
             .ToListAsync(token);
-        return result;
     }
 
     /// <summary>
@@ -284,10 +279,9 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
         // type.
         if (!response.IsSucceeded) return default;
         // Projects before taking the first row, so only the projected columns are read.
-        var result = await (await Query(request, user, token))
+        return await (await Query(request, user, token))
             .Select<TSource, TResult>()
             .FirstOrDefaultAsync(token);
-        return result;
     }
 
     /// <summary>
@@ -318,8 +312,7 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
         if (!response.IsSucceeded) return new();
         // The request is passed to ToSelectOptions, so the order and paging it carries shape the
         // options. RKey is the option key type, separate from the entity key TKey.
-        var result = await (await Query(request, user, token)).ToSelectOptions<TSource, TKey, RKey>(request, token);
-        return result;
+        return await (await Query(request, user, token)).ToSelectOptions<TSource, TKey, RKey>(request, token);
     }
 
     /// <summary>
@@ -349,8 +342,7 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
         // A rejected request gives an empty option list.
         if (!response.IsSucceeded) return new();
         // Uses the entity key type TKey for the option keys.
-        var result = await (await Query(request, user, token)).ToSelectOptions<TSource, TKey>(request, token);
-        return result;
+        return await (await Query(request, user, token)).ToSelectOptions<TSource, TKey>(request, token);
     }
 
     /// <summary>
@@ -384,8 +376,7 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
         var query = await Query(request, user, token);
         // Reads one option from the filtered query without passing the request on, so only Query's
         // filters select the row.
-        var result = await query.ToSelectOption<TSource, TKey, RKey>(token);
-        return result;
+        return await query.ToSelectOption<TSource, TKey, RKey>(token);
     }
 
     /// <summary>
@@ -415,8 +406,7 @@ public abstract class RepositoryUrlPagingAsync<TSource, TRequest, TValidate, TCo
         // A failed check yields null.
         if (!response.IsSucceeded) return default;
         // Reads one option keyed by TKey from the awaited query.
-        var result = await (await Query(request, user, token)).ToSelectOption<TSource, TKey>(token);
-        return result;
+        return await (await Query(request, user, token)).ToSelectOption<TSource, TKey>(token);
     }
 
     /// <summary>

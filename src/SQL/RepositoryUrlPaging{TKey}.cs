@@ -104,8 +104,7 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
         if (!response.IsSucceeded) return new();
         // The ToListAsync overload that takes the request applies the paging settings carried on
         // it, including the Page set above.
-        var result = await Query(request).ToListAsync(request, token);
-        return result;
+        return await Query(request).ToListAsync(request, token);
     }
 
     /// <summary>
@@ -137,8 +136,7 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
         if (!response.IsSucceeded) return new();
         // This plain ToListAsync ignores the paging fields on the request. Only the filters from
         // Where and AsStatus limit how many rows come back.
-        var result = await Query(request).ToListAsync(token);
-        return result;
+        return await Query(request).ToListAsync(token);
     }
 
     /// <summary>
@@ -168,8 +166,7 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
         if (!response.IsSucceeded) return default;
         // FirstOrDefaultAsync takes the first row in whatever order Query produces. If several
         // rows match the request, only one is returned, with no error.
-        var result = await Query(request).FirstOrDefaultAsync(token);
-        return result;
+        return await Query(request).FirstOrDefaultAsync(token);
     }
 
     /// <summary>
@@ -200,10 +197,9 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
         if (!response.IsSucceeded) return new();
         // Select with TResult projects after Where and AsStatus, so filtering runs against TSource
         // columns and only the projection shape is materialised.
-        var result = await Query(request)
+        return await Query(request)
             .Select<TSource, TResult>()
             .ToListAsync(request, token);
-        return result;
     }
 
     /// <summary>
@@ -235,10 +231,9 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
         if (!response.IsSucceeded) return new();
         // As in the entity list, no paging is applied here. The request only shapes the filter
         // through Query.
-        var result = await Query(request)
+        return await Query(request)
             .Select<TSource, TResult>()
             .ToListAsync(token);
-        return result;
     }
 
     /// <summary>
@@ -270,10 +265,9 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
         if (!response.IsSucceeded) return default;
         // The projection happens before taking the first row, so only the projected columns are
         // read.
-        var result = await Query(request)
+        return await Query(request)
             .Select<TSource, TResult>()
             .FirstOrDefaultAsync(token);
-        return result;
     }
 
     /// <summary>
@@ -305,8 +299,7 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
         // ToSelectOptions receives the request as well, so the order and paging settings it
         // carries shape the list. RKey is the key type of the produced options, separate from the
         // entity key TKey.
-        var result = await Query(request).ToSelectOptions<TSource, TKey, RKey>(request, token);
-        return result;
+        return await Query(request).ToSelectOptions<TSource, TKey, RKey>(request, token);
     }
 
     /// <summary>
@@ -336,8 +329,7 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
         // A rejected request gives an empty option list.
         if (!response.IsSucceeded) return new();
         // Uses the entity key type TKey as the option key.
-        var result = await Query(request).ToSelectOptions<TSource, TKey>(request, token);
-        return result;
+        return await Query(request).ToSelectOptions<TSource, TKey>(request, token);
     }
 
     /// <summary>
@@ -368,8 +360,7 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
         if (!response.IsSucceeded) return default;
         // Reads one option from the filtered query. The request is not passed on here, so only
         // Query's filters decide which row is returned.
-        var result = await Query(request).ToSelectOption<TSource, TKey, RKey>(token);
-        return result;
+        return await Query(request).ToSelectOption<TSource, TKey, RKey>(token);
     }
 
     /// <summary>
@@ -399,8 +390,7 @@ public abstract class RepositoryUrlPaging<TSource, TRequest, TValidate, TContext
         // As in the RKey overload, a failed check yields null.
         if (!response.IsSucceeded) return default;
         // Reads one option keyed by TKey from the filtered query.
-        var result = await Query(request).ToSelectOption<TSource, TKey>(token);
-        return result;
+        return await Query(request).ToSelectOption<TSource, TKey>(token);
     }
 
     /// <summary>

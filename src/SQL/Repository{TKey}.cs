@@ -11,7 +11,7 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
 
     public Repository(TContext context) : base(context) => this.context = context;
 
-    public virtual Task<Response> Inserts(TSource model, CancellationToken token = default) => Inserts(model, (ClaimsPrincipal?)null, token);
+    public virtual Task<Response> Inserts(TSource model, CancellationToken token = default) => Inserts(model, null, token);
 
     public virtual async Task<Response> Inserts(TSource model, ClaimsPrincipal? user, CancellationToken token = default)
     {
@@ -32,11 +32,11 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
         return new();
     }
 
-    public virtual Task<Response> Inserts<TResult>(TResult model, CancellationToken token = default) where TResult : IId<TKey> => Inserts(model, (ClaimsPrincipal?)null, token);
+    public virtual Task<Response> Inserts<TResult>(TResult model, CancellationToken token = default) where TResult : IId<TKey> => Inserts(model, null, token);
 
     public virtual Task<Response> Inserts<TResult>(TResult model, ClaimsPrincipal? user, CancellationToken token = default) where TResult : IId<TKey> => Inserts(model.CloneModel<TResult, TSource>(), user, token);
 
-    public virtual Task<Response> Updates(TSource model, CancellationToken token = default) => Updates(model, (ClaimsPrincipal?)null, token);
+    public virtual Task<Response> Updates(TSource model, CancellationToken token = default) => Updates(model, null, token);
 
     public virtual async Task<Response> Updates(TSource model, ClaimsPrincipal? user, CancellationToken token = default)
     {
@@ -44,7 +44,7 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
         return await response.Valid(async () => await UpdatesSave(model, user, token));
     }
 
-    public virtual Task<Response> Updates<TResult>(TResult model, CancellationToken token = default) where TResult : IId<TKey> => Updates(model, (ClaimsPrincipal?)null, token);
+    public virtual Task<Response> Updates<TResult>(TResult model, CancellationToken token = default) where TResult : IId<TKey> => Updates(model, null, token);
 
     public virtual async Task<Response> Updates<TResult>(TResult model, ClaimsPrincipal? user, CancellationToken token = default) where TResult : IId<TKey>
     {
@@ -106,7 +106,7 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
         return new();
     }
 
-    public virtual Task<Response> Deletes(TKey id, CancellationToken token = default) => Deletes(id, (ClaimsPrincipal?)null, token);
+    public virtual Task<Response> Deletes(TKey id, CancellationToken token = default) => Deletes(id, null, token);
 
     public virtual async Task<Response> Deletes(TKey id, ClaimsPrincipal? user, CancellationToken token = default)
     {
@@ -131,7 +131,7 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
     /// </summary>
     protected async Task<TValidate> GetValidate<TResult>(TResult model, CancellationToken token = default) where TResult : IId<TKey> => (model is ValidateId<TKey> ? model.CloneModel<TResult, TValidate>() : (await GetById<TValidate>(model.Id, token)).CopyFrom(model))!;
 
-    public virtual Task<Response> UpdatesPosition(TKey id, int position, CancellationToken token = default) => UpdatesPosition(id, position, (ClaimsPrincipal?)null, token);
+    public virtual Task<Response> UpdatesPosition(TKey id, int position, CancellationToken token = default) => UpdatesPosition(id, position, null, token);
 
     public virtual async Task<Response> UpdatesPosition(TKey id, int position, ClaimsPrincipal? user, CancellationToken token = default)
     {
@@ -235,8 +235,7 @@ public abstract class Repository<TSource, TValidate, TContext, TKey> : Repositor
         {
             // Field names may be separated by spaces, commas or semicolons. Names are matched
             // case-insensitively, and names that do not match a property are silently ignored.
-            string[] array = fieldsString.Split(new char[3] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string field in array)
+            foreach (string field in fieldsString.Split(new[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 PropertyInfo? propertyInfo = properties.FirstOrDefault((PropertyInfo pi) => pi.Name.Equals(field.Trim(), StringComparison.InvariantCultureIgnoreCase));
                 if (propertyInfo != null) list.Add(propertyInfo);

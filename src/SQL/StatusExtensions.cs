@@ -46,8 +46,7 @@ public static class StatusExtensions
         if (isAllowNull && string.IsNullOrEmpty(code)) return false;
         // Excludes the record being edited by its own Id, so saving an unchanged code does not
         // report a clash.
-        var item = await query.AnyAsyncs(x => x.Code == code && !x.Id.Equals(id), cancellationToken);
-        return item;
+        return await query.AnyAsyncs(x => x.Code == code && !x.Id.Equals(id), cancellationToken);
     }
 
     public static Task<bool> AnyAsyncs<TSource>(this IQueryable<TSource> query, Expression<Func<TSource, bool>> predicate, CancellationToken cancellationToken = default)
