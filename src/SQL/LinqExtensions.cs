@@ -138,7 +138,7 @@ namespace MIROVIA.SQL
 
                 // This builds the same Queryable.Where call that the plain extension would, but
                 // with a body made at runtime so the comparison operator can be chosen.
-                var resultExp = Expression.Call(typeof(Queryable), "where", new Type[] { query.ElementType }, query.Expression, Expression.Lambda<Func<TSource, bool>>(body, property.Parameters));
+                var resultExp = Expression.Call(typeof(Queryable), nameof(Queryable.Where), new Type[] { query.ElementType }, query.Expression, Expression.Lambda<Func<TSource, bool>>(body, property.Parameters));
                 return query.Provider.CreateQuery<TSource>(resultExp);
             }
 
